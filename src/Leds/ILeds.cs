@@ -8,6 +8,10 @@ namespace MODAPI.Leds
 	/// </summary>
 	public delegate void ColorChangedEventHandler(Color color);
 
+	/// <summary>
+	/// Contract for one module's lighting controller; zone arguments are bit masks where named
+	/// zoneMask, otherwise a single zone.
+	/// </summary>
 	public interface ILeds
     {
 		event ColorChangedEventHandler ColorChanged;
@@ -23,7 +27,8 @@ namespace MODAPI.Leds
 		Dictionary<string, byte> Patterns { get; }
 		/// <summary>
 		/// Held in software and set by the pattern setters; the static SetColor reads the first
-		/// stick's value to decide whether to apply correction.
+		/// stick's value to decide whether to apply correction. Settable so callers can restore the
+		/// last user pattern after switching modes.
 		/// </summary>
 		byte LastPattern { get; set; }
 		byte Pattern { get; }
@@ -31,9 +36,15 @@ namespace MODAPI.Leds
 		void SetColor(byte zoneMask, Color color);
 		void SetColor(byte zoneMask, byte R, byte G, byte B);
 		void SetBrightness(byte zone, byte brightness, bool changeImmediately);
+		/// <summary>
+		/// The second parameter is a speed value despite its name.
+		/// </summary>
 		void SetSpeed(byte zone, byte brightness, bool changeImmediately);
 		void SetTiming(byte zone, int onTime, int offTime);
 		void SetStandardPattern(byte patternMode, byte? R, byte? G, byte? B, byte speed);
+		/// <summary>
+		/// Nullable colour channels let a standard pattern run without supplying a colour.
+		/// </summary>
 		void SetStandardPattern(byte patternMode, byte? R, byte? G, byte? B);
 		void SetUserPattern(byte zoneMask, byte pattern);
     }
