@@ -1,4 +1,6 @@
 using MODAPI.Leds;
+using MODAPI.SmBus;
+using MODAPI.SPD;
 
 namespace MODAPI
 {
@@ -27,6 +29,81 @@ namespace MODAPI
 		SmartTracer2  = 0x72,
 		TracerInit    = 0x4E,
 		WriteProtect  = 0x60,
-		ENE           = 0x9E
+		ENE           = 0x9E,
+		GenericSPD    = 0x6C
+	}
+
+	/// <summary>
+	/// One memory stick: its slot on the bus, its SPD and, where it has one, its lighting controller.
+	/// </summary>
+	public class Module
+	{
+		private readonly ISmBus smBus;
+		private Spd spd;
+		private ILeds leds;
+		private bool ledsProbed;
+
+		internal Module(ISmBus smBus, ushort slot)
+		{
+			this.smBus = smBus;
+			this.Slot = slot;
+		}
+
+		public ushort Slot { get; }
+
+		/// <summary>
+		/// Read once from the stick's EEPROM: both 256-byte pages for DDR4, the first page otherwise.
+		/// </summary>
+		public Spd Spd
+		{
+			get
+			{
+				if (this.spd == null)
+				{
+					byte[] data = new byte[this.smBus.ReadModuleByte(this.Slot, ModuleFunction.EPROM, 2) == 12 ? 512 : 256];
+					for (ushort i = 0; i < data.Length; i++)
+					{
+						data[i] = this.smBus.ReadModuleByte(this.Slot, ModuleFunction.EPROM, i);
+					}
+					this.spd = new Spd(data);
+				}
+				return this.spd;
+			}
+		}
+
+		/// <summary>
+		/// Null unless the stick is DDR4 and its lighting controller answers.
+		/// </summary>
+		public ILeds Leds
+		{
+			get
+			{
+				if (!this.ledsProbed)
+				{
+					this.ledsProbed = true;
+					if (this.Spd.ModuleType == ModuleType.DDR4 && this.GetSPDByte(129) != 0xFF)
+					{
+						this.leds = new Ddr4EneGen2(this, new DefaultColorCorrection());
+					}
+				}
+				return this.leds;
+			}
+		}
+
+		// Each call is one transfer to the stick's lighting controller; the first argument is the command.
+		public void WriteSPDWord(byte command, ushort value)
+		{
+			this.smBus.WriteModuleWord(this.Slot, ModuleFunction.ENE, command, value);
+		}
+
+		public void WriteSPDByte(byte command, byte value)
+		{
+			this.smBus.WriteModuleByte(this.Slot, ModuleFunction.ENE, command, value);
+		}
+
+		public byte GetSPDByte(byte command)
+		{
+			return this.smBus.ReadModuleByte(this.Slot, ModuleFunction.ENE, command);
+		}
 	}
 }
