@@ -39,56 +39,38 @@ namespace MODAPI
 	public class Module
 	{
 		private readonly ISmBus smBus;
-		private Spd spd;
-		private ILeds leds;
-		private bool ledsProbed;
 
+		/// <summary>
+		/// Reads the stick's SPD and, on DDR4, looks for its lighting controller, so that no later
+		/// register sequence is broken into by these reads.
+		/// </summary>
 		internal Module(ISmBus smBus, ushort slot)
 		{
 			this.smBus = smBus;
 			this.Slot = slot;
+
+			// Both 256-byte pages for DDR4, the first page otherwise.
+			byte[] data = new byte[smBus.ReadModuleByte(slot, ModuleFunction.EPROM, 2) == 12 ? 512 : 256];
+			for (ushort i = 0; i < data.Length; i++)
+			{
+				data[i] = smBus.ReadModuleByte(slot, ModuleFunction.EPROM, i);
+			}
+			this.Spd = new Spd(data);
+
+			if (this.Spd.ModuleType == ModuleType.DDR4 && this.GetSPDByte(129) != 0xFF)
+			{
+				this.Leds = new Ddr4EneGen2(this, new DefaultColorCorrection());
+			}
 		}
 
 		public ushort Slot { get; }
 
-		/// <summary>
-		/// Read once from the stick's EEPROM: both 256-byte pages for DDR4, the first page otherwise.
-		/// </summary>
-		public Spd Spd
-		{
-			get
-			{
-				if (this.spd == null)
-				{
-					byte[] data = new byte[this.smBus.ReadModuleByte(this.Slot, ModuleFunction.EPROM, 2) == 12 ? 512 : 256];
-					for (ushort i = 0; i < data.Length; i++)
-					{
-						data[i] = this.smBus.ReadModuleByte(this.Slot, ModuleFunction.EPROM, i);
-					}
-					this.spd = new Spd(data);
-				}
-				return this.spd;
-			}
-		}
+		public Spd Spd { get; }
 
 		/// <summary>
 		/// Null unless the stick is DDR4 and its lighting controller answers.
 		/// </summary>
-		public ILeds Leds
-		{
-			get
-			{
-				if (!this.ledsProbed)
-				{
-					this.ledsProbed = true;
-					if (this.Spd.ModuleType == ModuleType.DDR4 && this.GetSPDByte(129) != 0xFF)
-					{
-						this.leds = new Ddr4EneGen2(this, new DefaultColorCorrection());
-					}
-				}
-				return this.leds;
-			}
-		}
+		public ILeds Leds { get; }
 
 		// Each call is one transfer to the stick's lighting controller; the first argument is the command.
 		public void WriteSPDWord(byte command, ushort value)
