@@ -11,13 +11,9 @@ namespace MODAPI.SPD
     internal class Ddr4Profile : IProfile
     {
         private byte[] spd;
-        /// <summary>
-        /// The row precharge fine offset is accepted by the constructor but never stored, so
-        /// precharge uses the coarse byte alone.
-        /// </summary>
         private int voltageLevel, minimumCycleTime, minimumCycleTimeFine, minimumCasLatency, minimumCasLatencyFine,
                     casLatencySupported1, casLatencySupported2, casLatencySupported3, casLatencySupported4, 
-                    minimumRowPrechargeDelay, minimumRasToCasDelay, minimumRasToCasDelayFine, upperRas, ras;
+                    minimumRowPrechargeDelay, minimumRowPrechargeDelayFine, minimumRasToCasDelay, minimumRasToCasDelayFine, upperRas, ras;
         public Ddr4Profile(byte[] spd, int voltageLevel, int minimumCycleTime, int minimumCycleTimeFine, 
                             int minimumCasLatency, int minimumCasLatencyFine, int casLatencySupported1, 
                             int casLatencySupported2, int casLatencySupported3, int casLatencySupported4, 
@@ -34,6 +30,7 @@ namespace MODAPI.SPD
             this.casLatencySupported3 = casLatencySupported3;
             this.casLatencySupported4 = casLatencySupported4;
             this.minimumRowPrechargeDelay = minimumRowPrechargeDelay;
+            this.minimumRowPrechargeDelayFine = minimumRowPrechargeDelayFine;
             this.minimumRasToCasDelay = minimumRasToCasDelay;
             this.minimumRasToCasDelayFine = minimumRasToCasDelayFine;
             this.upperRas = upperRas;
@@ -124,10 +121,6 @@ namespace MODAPI.SPD
             return (coarse * MTB) + (fine * FTB);
         }
 
-        /// <summary>
-        /// Reads bytes 20 to 22 directly, so the supported-latency offsets passed to the
-        /// constructor are not used here.
-        /// </summary>
         public int[] CasLatenciesSupported
         {
             get
@@ -135,11 +128,11 @@ namespace MODAPI.SPD
                 List<int> indexes = new List<int>();
 
                 // Calculate CAS Latencies supported
-                byte byte20 = spd[20];
-                byte byte21 = spd[21];
-                byte byte22 = spd[22];
-                // Byte 20 bits map to CL 7 to 14, byte 21 to CL 15 to 22, and bits 0 and 1 of byte
-                // 22 to CL 23 and 24.
+                byte byte20 = spd[casLatencySupported1];
+                byte byte21 = spd[casLatencySupported2];
+                byte byte22 = spd[casLatencySupported3];
+                // The first byte's bits map to CL 7 to 14, the second's to CL 15 to 22, and bits 0
+                // and 1 of the third to CL 23 and 24.
                 for (int i = 0; i < 8; i++)
                 {
                     if (((byte20 >> i) & 1) == 1)
@@ -228,12 +221,12 @@ namespace MODAPI.SPD
         {
             get
             {
-                byte minimumRpd = spd[minimumRowPrechargeDelay];
+                double minimumRpd = CalculateTxx(spd[minimumRowPrechargeDelay], spd[minimumRowPrechargeDelayFine]);
                 double[] multipliedClockSpeeds = ClockSpeeds;
                 int[] retval = new int[multipliedClockSpeeds.Length];
                 for (int i = 0; i < retval.Length; i++)
                 {
-                    retval[i] = (int)(Math.Ceiling((minimumRpd * MTB) / (1 / (multipliedClockSpeeds[i]) * Math.Pow(10, 9))));
+                    retval[i] = (int)(Math.Ceiling(minimumRpd / (1 / (multipliedClockSpeeds[i]) * Math.Pow(10, 9))));
                 }
                 return retval;
             }
@@ -262,12 +255,12 @@ namespace MODAPI.SPD
                 double minimumRcd = CalculateTxx(spd[minimumRasToCasDelay], spd[minimumRasToCasDelayFine]);
                 int upperRasNibble = (spd[upperRas] & 0x0F) << 8;
                 double multipliedRas = upperRasNibble | spd[ras];
-                byte minimumRpd = spd[minimumRowPrechargeDelay];
+                double minimumRpd = CalculateTxx(spd[minimumRowPrechargeDelay], spd[minimumRowPrechargeDelayFine]);
                 List<int> freqIndices = new List<int>();
 
-                byte byte20 = spd[20];
-                byte byte21 = spd[21];
-                byte byte22 = spd[22];
+                byte byte20 = spd[casLatencySupported1];
+                byte byte21 = spd[casLatencySupported2];
+                byte byte22 = spd[casLatencySupported3];
                 for (int i = 0; i < 8; i++)
                 {
                     if (((byte20 >> i) & 1) == 1)
@@ -297,7 +290,7 @@ namespace MODAPI.SPD
                     double clock = ((1 / (multipliedMinCasLatency / freqIndex)) * Math.Pow(10d, 9d));
                     int rcdVal = (int)Math.Ceiling(minimumRcd / (1 / clock * Math.Pow(10d, 9d)));
                     int rasVal = (int)Math.Ceiling((multipliedRas * MTB) / (1 / clock * Math.Pow(10d, 9d)));
-                    int rpdVal = (int)Math.Ceiling((minimumRpd * MTB) / (1 / clock * Math.Pow(10d, 9d)));
+                    int rpdVal = (int)Math.Ceiling(minimumRpd / (1 / clock * Math.Pow(10d, 9d)));
                     retval.Add(new TimingProfile
                     {
                         Clock = clock,

@@ -384,9 +384,8 @@ namespace MODAPI.SPD
                 int tempMan = 0;
                 for (int i = diff; i <= diff2; i++)
                 {
-                    // Shifts by the absolute offset, not by position in the range, so bytes at
-                    // high offsets shift beyond int width.
-                    tempMan += spd[i] << (i * 8);
+                    // Shifts by position in the range, from one byte up: 0x85 0x9B give 0x9B8500.
+                    tempMan += spd[i] << ((i - diff + 1) * 8);
                 }
                 string manufacturer;
                 // Only this one combined value is named; every other value reports Unknown.
