@@ -142,10 +142,12 @@ namespace MODAPI.Tests
             leds.PatternMode = PatternMode.User;
             Assert.Equal(new byte[] { 0x08, 0x01, 0x08 }, Registers(module, 0x82EE, 3));
             Assert.Equal(Color.Red, leds.Color);
-            Thread.Sleep(200);
+            // The handlers run on the thread pool, in no set order.
+            var expected = new[] { Color.FromArgb(10, 20, 30), Color.FromArgb(40, 50, 60), leds.RAINBOW, Color.Red };
+            SpinWait.SpinUntil(() => { lock (changes) return changes.Distinct().Count() == expected.Length; }, 5000);
             lock (changes)
             {
-                Assert.Equal(new[] { Color.FromArgb(10, 20, 30), Color.FromArgb(40, 50, 60), leds.RAINBOW, Color.Red }, changes.Distinct());
+                Assert.Equal(expected.OrderBy(c => c.ToArgb()), changes.Distinct().OrderBy(c => c.ToArgb()));
             }
         }
 
