@@ -75,16 +75,15 @@ namespace MODAPI
         private readonly StandInSmBus[] buses = { new StandInSmBus(), new StandInSmBus() };
         private readonly byte[] ports = new byte[16];
         private readonly ushort smbase;
-        private readonly ModelId model;
 
         public StandInBoard(string model, string sticks)
         {
-            this.model = (ModelId)Enum.Parse(typeof(ModelId), model);
+            ModelId modelId = (ModelId)Enum.Parse(typeof(ModelId), model);
             VendorId vendor = VendorId.INTEL;
             // The 7-bit address that the family's bus class forms for the lighting controller of a
             // slot on its bus.
             Func<int, int> lightingAddress = slot => 0x4F + slot;
-            switch (this.model)
+            switch (modelId)
             {
                 case ModelId.X370X399:
                 case ModelId.Ryzen3000:
@@ -115,7 +114,7 @@ namespace MODAPI
                     vendor = VendorId.NVIDIA;
                     break;
             }
-            this.WriteConfig(0, 0, (uint)vendor | (uint)this.model << 16);
+            this.WriteConfig(0, 0, (uint)vendor | (uint)modelId << 16);
 
             foreach (string stick in sticks.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
