@@ -89,10 +89,13 @@ namespace MODAPI.Tests
             Assert.Equal(Enumerable.Range(0, 512).Select(i => file.Byte[i]), Enumerable.Range(0, 512).Select(i => spd.Byte[i]));
             Assert.Equal(ModuleType.DDR4, spd.ModuleType);
             Assert.Equal(8000000000, spd.Capacity);
+            // The part number ends before the revision code, byte 349 ('1').
             Assert.Equal("RGB4-3200C16-8G", spd.PartNumber.Trim());
-            Assert.Equal(Spd.GetSerialNumber(dump), spd.SerialNumber);
+            Assert.Equal("12345678", spd.SerialNumber);
+            Assert.Equal(spd.SerialNumber, Spd.GetSerialNumber(dump));
             Assert.Equal(Spd.GetLotNumber(dump), spd.LotNumber);
             Assert.True(spd.SupportsXmp);
+            Assert.True(spd.HasTemperatureSensor);
         }
 
         [Fact]

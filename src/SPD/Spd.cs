@@ -316,7 +316,7 @@ namespace MODAPI.SPD
                 }
                 else // DDR4
                 {
-                    diff = 95;
+                    diff = 325;
                 }
                 string retval = "";
                 // Four bytes printed as upper-case hex, eight characters in all.
@@ -345,7 +345,7 @@ namespace MODAPI.SPD
                 else if (ModuleType == ModuleType.DDR4)
                 {
                     index = 329;
-                    length = 349;
+                    length = 348;
                 }
                 
                 // Get the string value of the bytes at the byteIndex
@@ -405,8 +405,8 @@ namespace MODAPI.SPD
         {
             get
             {
-                // Bit 7 of byte 32 flags an on-module thermal sensor.
-                return (spd[32] & (1 << 7)) != 0;
+                // Bit 7 of byte 32 (DDR4: byte 14) flags an on-module thermal sensor.
+                return (spd[ModuleType == ModuleType.DDR4 ? 14 : 32] & (1 << 7)) != 0;
             }
         }
         /// <summary>
