@@ -69,6 +69,8 @@ namespace MODAPI
                         i++;
                         if (header == 17)
                         {
+                            // Fields that an older table version leaves out read as zero: no value.
+                            Array.Resize(ref data, Math.Max(data.Length, 27));
                             MemoryDevices.Add(new SmbMemoryDevice(handle, data, strings.ToArray()));
                         }
                     }
@@ -100,8 +102,8 @@ namespace MODAPI
         public readonly string AssetTag;
         public readonly string PartNumber;
         /// <summary>
-        /// Reads offsets up to 22, so data must hold at least 23 bytes or indexing throws. String
-        /// fields fall back to an empty string when the list has fewer entries.
+        /// Reads offsets up to 26, so data must hold at least 27 bytes or indexing throws. A string
+        /// field is the string its index byte names, counted from 1; index 0 gives an empty string.
         /// </summary>
         public SmbMemoryDevice(ushort handle, byte[] data, string[] strings)
         {
@@ -114,19 +116,17 @@ namespace MODAPI
             Size = (ushort)((data[13] << 8) | data[12]);
             FormFactor = data[14];
             DeviceSet = data[15];
-            // Strings are taken in list order; the structure's own string index bytes are not
-            // consulted.
-            if (strings.Length > 0)
+            if (data[16] > 0 && strings.Length >= data[16])
             {
-                DeviceLocator = strings[0];
+                DeviceLocator = strings[data[16] - 1];
             }
             else
             {
                 DeviceLocator = "";
             }
-            if (strings.Length > 1)
+            if (data[17] > 0 && strings.Length >= data[17])
             {
-                Bank = strings[1];
+                Bank = strings[data[17] - 1];
             }
             else
             {
@@ -135,33 +135,33 @@ namespace MODAPI
             MemoryType = data[18];
             TypeDetail = (ushort)((data[20] << 8) | data[19]);
             Speed = (ushort)((data[22] << 8) | data[21]);
-            if (strings.Length > 2)
+            if (data[23] > 0 && strings.Length >= data[23])
             {
-                Manufacturer = strings[2];
+                Manufacturer = strings[data[23] - 1];
             }
             else
             {
                 Manufacturer = "";
             }
-            if (strings.Length > 3)
+            if (data[24] > 0 && strings.Length >= data[24])
             {
-                SerialNumber = strings[3];
+                SerialNumber = strings[data[24] - 1];
             }
             else
             {
                 SerialNumber = "";
             }
-            if (strings.Length > 4)
+            if (data[25] > 0 && strings.Length >= data[25])
             {
-                AssetTag = strings[4];
+                AssetTag = strings[data[25] - 1];
             }
             else
             {
                 AssetTag = "";
             }
-            if (strings.Length > 5)
+            if (data[26] > 0 && strings.Length >= data[26])
             {
-                PartNumber = strings[5];
+                PartNumber = strings[data[26] - 1];
             }
             else
             {

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 
@@ -16,6 +17,20 @@ namespace MODAPI.Tests
                 new object[] { second.Handle, second.MemoryArrayHandle, second.Bank, second.Size, second.MemoryType, second.Speed });
             Assert.Equal(new[] { "Crucial", "9ABCDEF0", "DIMM_B1_AssetTag", "RGB4-3200C16-8G" },
                 new[] { second.Manufacturer, second.SerialNumber, second.AssetTag, second.PartNumber });
+
+            // A 21-byte structure of SMBIOS 2.1, then one whose strings are absent (index 0) or shared.
+            Environment.SetEnvironmentVariable("MODAPI_SMBIOS", "smbios-mixed.txt");
+            try
+            {
+                devices = new WmiSmBios().MemoryDevices;
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MODAPI_SMBIOS", null);
+            }
+            Assert.Equal(new object[] { "DIMM_A1", "", (ushort)0, "" }, new object[] { devices[0].DeviceLocator, devices[0].Bank, devices[0].Speed, devices[0].PartNumber });
+            Assert.Equal(new[] { "DIMM_B1", "", "Crucial", "", "DIMM_B1", "RGB4-3200C16-8G" },
+                devices.Skip(1).SelectMany(d => new[] { d.DeviceLocator, d.Bank, d.Manufacturer, d.SerialNumber, d.AssetTag, d.PartNumber }));
         }
     }
 }
