@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using MODAPI;
 using MODAPI.Firmware;
@@ -152,6 +153,12 @@ namespace MODAPI.Tests
             {
                 Assert.Equal(expected.OrderBy(c => c.ToArgb()), changes.Distinct().OrderBy(c => c.ToArgb()));
             }
+
+            // A stick whose lighting has a colour correction gets it once.
+            typeof(Module).GetField("<Leds>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(module, leds = new Ddr4EneGen2(module, new Gen1ColorCorrection()));
+            leds.SetColor(0xFF, 200, 100, 50);
+            Assert.Equal(new byte[] { 200, 30, 50 }, Registers(module, 0x82ED, 3));
         }
 
         [Fact]

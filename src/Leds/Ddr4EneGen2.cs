@@ -347,8 +347,7 @@ namespace MODAPI.Leds
                     // throws.
                     if (modules[0].Leds.LastPattern != StandardPatterns["Water Wave (Color Blending)"])
                     {
-                        // Example: R = 200 with factor 1.0 stays 200. The instance SetColor has
-                        // already scaled its values, so they pass through the factor twice.
+                        // Example: R = 200 with factor 1.0 stays 200.
                         tR = (byte)(R * m.Leds.ColorCorrection.Red);
                     }
                     else
@@ -499,12 +498,12 @@ namespace MODAPI.Leds
 
         /// <summary>
         /// Times are sent in units of 10 ms and truncated. Example: 1500 ms gives 150. Anything
-        /// from 2560 ms upward wraps when cast to byte, for example 2600 becomes 4.
+        /// from 2550 ms upward is sent as 255, the longest time the register holds.
         /// </summary>
         public static void SetTiming(IList<Module> modules, byte zone, int onTime, int offTime)
         {
-            byte on = (byte)(onTime / 10);
-            byte off = (byte)(offTime / 10);
+            byte on = (byte)Math.Min(onTime / 10, 255);
+            byte off = (byte)Math.Min(offTime / 10, 255);
 
             lock (syncCommand)
             {
@@ -812,33 +811,36 @@ namespace MODAPI.Leds
 
         /// <summary>
         /// Five bytes at 0x1020-0x1024, each read back from offset 129 after its address is
-        /// written, shown as hex pairs separated by spaces. No lock is taken.
+        /// written, shown as hex pairs separated by spaces.
         /// </summary>
         public string FirmwareVersion
         {
             get
             {
-                this.module.WriteSPDWord(0, 0x1020);
-                Thread.SpinWait(delay);
-                var reg1 = this.module.GetSPDByte(129);
+                lock (syncCommand)
+                {
+                    this.module.WriteSPDWord(0, 0x1020);
+                    Thread.SpinWait(delay);
+                    var reg1 = this.module.GetSPDByte(129);
 
-                this.module.WriteSPDWord(0, 0x1021);
-                Thread.SpinWait(delay);
-                var reg2 = this.module.GetSPDByte(129);
+                    this.module.WriteSPDWord(0, 0x1021);
+                    Thread.SpinWait(delay);
+                    var reg2 = this.module.GetSPDByte(129);
 
-                this.module.WriteSPDWord(0, 0x1022);
-                Thread.SpinWait(delay);
-                var reg3 = this.module.GetSPDByte(129);
+                    this.module.WriteSPDWord(0, 0x1022);
+                    Thread.SpinWait(delay);
+                    var reg3 = this.module.GetSPDByte(129);
 
-                this.module.WriteSPDWord(0, 0x1023);
-                Thread.SpinWait(delay);
-                var reg4 = this.module.GetSPDByte(129);
+                    this.module.WriteSPDWord(0, 0x1023);
+                    Thread.SpinWait(delay);
+                    var reg4 = this.module.GetSPDByte(129);
 
-                this.module.WriteSPDWord(0, 0x1024);
-                Thread.SpinWait(delay);
-                var reg5 = this.module.GetSPDByte(129);
+                    this.module.WriteSPDWord(0, 0x1024);
+                    Thread.SpinWait(delay);
+                    var reg5 = this.module.GetSPDByte(129);
 
-                return string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2}", reg1, reg2, reg3, reg4, reg5);
+                    return string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2}", reg1, reg2, reg3, reg4, reg5);
+                }
             }
         }
 
@@ -868,15 +870,12 @@ namespace MODAPI.Leds
         }
 
         /// <summary>
-        /// Scales by this stick's correction before passing values to the static SetColor. The
-        /// shared colour field stores the requested, unscaled values.
+        /// The static SetColor scales the values by this stick's correction. The shared colour
+        /// field stores the requested, unscaled values.
         /// </summary>
         public void SetColor(byte zoneMask, byte R, byte G, byte B)
         {
             Ddr4EneGen2.color = Color.FromArgb(R, G, B);
-            R = (byte)(R * this.ColorCorrection.Red);
-            G = (byte)(G * this.ColorCorrection.Green);
-            B = (byte)(B * this.ColorCorrection.Blue);
 
             this.OnColorChanged();
 
@@ -885,90 +884,96 @@ namespace MODAPI.Leds
 
         private Color GetColor()
         {
-            byte R, G, B;
-            if (this.patternMode == PatternMode.Standard)
+            lock (syncCommand)
             {
-                this.module.WriteSPDWord(0, 0x82F1);
-                Thread.SpinWait(delay);
-                R = this.module.GetSPDByte(129);
+                byte R, G, B;
+                if (this.patternMode == PatternMode.Standard)
+                {
+                    this.module.WriteSPDWord(0, 0x82F1);
+                    Thread.SpinWait(delay);
+                    R = this.module.GetSPDByte(129);
 
-                Thread.SpinWait(delay);
+                    Thread.SpinWait(delay);
 
-                this.module.WriteSPDWord(0, 0x82F2);
-                Thread.SpinWait(delay);
-                G = this.module.GetSPDByte(129);
+                    this.module.WriteSPDWord(0, 0x82F2);
+                    Thread.SpinWait(delay);
+                    G = this.module.GetSPDByte(129);
 
-                Thread.SpinWait(delay);
+                    Thread.SpinWait(delay);
 
-                this.module.WriteSPDWord(0, 0x82F3);
-                Thread.SpinWait(delay);
-                B = this.module.GetSPDByte(129);
+                    this.module.WriteSPDWord(0, 0x82F3);
+                    Thread.SpinWait(delay);
+                    B = this.module.GetSPDByte(129);
 
-                Thread.SpinWait(delay);
+                    Thread.SpinWait(delay);
+                }
+                else
+                {
+                    ushort zone = 0x01;
+                    // Zone blocks are 32 registers apart; with zone fixed at 1 the offset is 0x840E. G
+                    // and B follow at +0x10 and +0x20.
+                    ushort offset = (ushort)(0x840E + (zone - 0x01) * 32);
+                    this.module.WriteSPDWord(0, (ushort)offset);
+                    Thread.SpinWait(delay);
+                    R = this.module.GetSPDByte(129);
+
+                    Thread.SpinWait(delay);
+
+                    this.module.WriteSPDWord(0, (ushort)(offset + 0x10));
+                    Thread.SpinWait(delay);
+                    G = this.module.GetSPDByte(129);
+
+                    Thread.SpinWait(delay);
+
+                    this.module.WriteSPDWord(0, (ushort)(offset + 0x20));
+                    Thread.SpinWait(delay);
+                    B = this.module.GetSPDByte(129);
+
+                    Thread.SpinWait(delay);
+                }
+
+                return Color.FromArgb(R, G, B);
             }
-            else
-            {
-                ushort zone = 0x01;
-                // Zone blocks are 32 registers apart; with zone fixed at 1 the offset is 0x840E. G
-                // and B follow at +0x10 and +0x20.
-                ushort offset = (ushort)(0x840E + (zone - 0x01) * 32);
-                this.module.WriteSPDWord(0, (ushort)offset);
-                Thread.SpinWait(delay);
-                R = this.module.GetSPDByte(129);
-
-                Thread.SpinWait(delay);
-
-                this.module.WriteSPDWord(0, (ushort)(offset + 0x10));
-                Thread.SpinWait(delay);
-                G = this.module.GetSPDByte(129);
-
-                Thread.SpinWait(delay);
-
-                this.module.WriteSPDWord(0, (ushort)(offset + 0x20));
-                Thread.SpinWait(delay);
-                B = this.module.GetSPDByte(129);
-
-                Thread.SpinWait(delay);
-            }
-
-            return Color.FromArgb(R, G, B);
         }
 
         private byte GetPattern()
         {
-            byte targetPattern;
-            if (this.patternMode == PatternMode.Standard)
+            lock (syncCommand)
             {
-                this.module.WriteSPDWord(0, 0x8210);
-                Thread.SpinWait(delay);
-                targetPattern = this.module.GetSPDByte(129);
-                Thread.SpinWait(delay);
-                // Only the high nibble is kept, matching the StandardPatterns keys. The low bits
-                // are the colour and commit flags set by SetStandardPattern.
-                targetPattern &= 0xf0;
-            }
-            else
-            {
-                ushort zone = 0x01;
-                ushort offset = (ushort)(0x841D + (zone - 0x01) * 32);
-                this.module.WriteSPDWord(0, (ushort)offset);
-                Thread.SpinWait(delay);
-                targetPattern = this.module.GetSPDByte(129);
-                Thread.SpinWait(delay);
-
-                // 0xE7 and 0xD7 are mapped to the UserPatterns values 0xC7 and 0xB7, so the
-                // readback matches a known key.
-                if (targetPattern == 0xe7)
+                byte targetPattern;
+                if (this.patternMode == PatternMode.Standard)
                 {
-                    targetPattern = 0xc7;
+                    this.module.WriteSPDWord(0, 0x8210);
+                    Thread.SpinWait(delay);
+                    targetPattern = this.module.GetSPDByte(129);
+                    Thread.SpinWait(delay);
+                    // Only the high nibble is kept, matching the StandardPatterns keys. The low bits
+                    // are the colour and commit flags set by SetStandardPattern.
+                    targetPattern &= 0xf0;
                 }
-                else if (targetPattern == 0xd7)
+                else
                 {
-                    targetPattern = 0xb7;
-                }
-            }
+                    ushort zone = 0x01;
+                    ushort offset = (ushort)(0x841D + (zone - 0x01) * 32);
+                    this.module.WriteSPDWord(0, (ushort)offset);
+                    Thread.SpinWait(delay);
+                    targetPattern = this.module.GetSPDByte(129);
+                    Thread.SpinWait(delay);
 
-            return targetPattern;
+                    // 0xE7 and 0xD7 are mapped to the UserPatterns values 0xC7 and 0xB7, so the
+                    // readback matches a known key.
+                    if (targetPattern == 0xe7)
+                    {
+                        targetPattern = 0xc7;
+                    }
+                    else if (targetPattern == 0xd7)
+                    {
+                        targetPattern = 0xb7;
+                    }
+                }
+
+                return targetPattern;
+            }
         }
 
         public void SetBrightness(byte zone, byte brightness, bool changeImmediately)
