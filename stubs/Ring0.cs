@@ -232,9 +232,7 @@ namespace MODAPI
             uint control;
             this.ReadPciConfig(HaswellSmBusFunction, bus + 8, out control);
             int slot = (int)(command >> 24) & 7;
-            int deviceType = (int)(control >> 28);
-            // The page select goes to the write-protect device type: slot 5 for page 0, 6 for page 1.
-            int address = deviceType == 6 ? 0x31 + slot : deviceType << 3 | slot;
+            int address = (int)(control >> 28) << 3 | slot;
             bool write = (command & 0x08000000) != 0;
             bool word = (command & 0x20000000) != 0;
             ushort data = (ushort)command;
@@ -253,18 +251,14 @@ namespace MODAPI
         /// <summary>
         /// Command at bus (0x9C for slots 0-7, 0xA0 for 8 and up), status at +0x0C, data at +0x18
         /// (write data in its upper half). The command holds the 7-bit address (bits 8-14), the
-        /// register (bits 0-7), write (bit 15) and word (bit 17); SetPage's page IDs 6 and 7 stand
-        /// for the page-select addresses. The status gets read done (bit 2) or bus error (bit 1).
+        /// register (bits 0-7), write (bit 15) and word (bit 17). The status gets read done (bit 2)
+        /// or bus error (bit 1).
         /// </summary>
         private void SkylakeEpExTransfer(uint bus, uint command)
         {
             uint dataRegister;
             this.ReadPciConfig(SkylakeEpExSmBusFunction, bus + 0x18, out dataRegister);
             int address = (int)(command >> 8) & 0x7F;
-            if (address == 0x06 || address == 0x07)
-            {
-                address += 0x30;
-            }
             bool write = (command & 1 << 15) != 0;
             ushort data = (ushort)(dataRegister >> 16);
             uint status = 0x02;

@@ -118,14 +118,14 @@ namespace MODAPI.SmBus {
 
             /* Set the address to read from, NOTE: EPROM has mux'd A8, which can be set by SPD address 0x37 */
             if (moduleFunction == ModuleFunction.EPROM) {
-                // Addresses 256 and up select the upper page and are rebased, e.g. 0x105 is sent
-                // as 0x05.
+                // Addresses 256 and up select the upper page (a write to 0x37, else 0x36) and are
+                // rebased, e.g. 0x105 is sent as 0x05.
                 if (address < 256) {
                     Ring0.WritePciConfig(smbase, addr + SMB_CONTROL_OFFSET, 0x68000100 /*CP_ENABLE(RESET), CLOCK_OVERRIDE, DTI = EPROM_WRITE_PROTECT*/);
-                    Ring0.WritePciConfig(smbase, addr + SMB_CMD_OFFSET, 0x8DB50000 /*TRIGGER, DATA(DEFAULT)*/);
+                    Ring0.WritePciConfig(smbase, addr + SMB_CMD_OFFSET, 0x8EB50000 /*TRIGGER, DATA(DEFAULT)*/);
                 } else {
                     Ring0.WritePciConfig(smbase, addr + SMB_CONTROL_OFFSET, 0x68000100 /*CP_ENABLE(RESET), CLOCK_OVERRIDE, DTI = EPROM_WRITE_PROTECT*/);
-                    Ring0.WritePciConfig(smbase, addr + SMB_CMD_OFFSET, 0x8EB50000 /*TRIGGER, DATA(SPECIAL)*/);
+                    Ring0.WritePciConfig(smbase, addr + SMB_CMD_OFFSET, 0x8FB50000 /*TRIGGER, DATA(SPECIAL)*/);
                     address = (ushort)(address - 256);
                 }
 

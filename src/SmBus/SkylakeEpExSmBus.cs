@@ -235,7 +235,7 @@ namespace MODAPI.SmBus
         }
 
         /// <summary>
-        /// Selects EEPROM page 0 (device id 0x06) or page 1 (0x07) on the bus that serves this
+        /// Selects EEPROM page 0 (address 0x36) or page 1 (0x37) on the bus that serves this
         /// slot, and skips the transfer when that page is already cached. Only positions 0 and 1
         /// are ever used.
         /// </summary>
@@ -304,7 +304,7 @@ namespace MODAPI.SmBus
 
             // count is not reset after the idle wait, so time spent waiting here shortens the
             // completion poll below.
-            Ring0.WritePciConfig(this.smbase, reg + CMD_OFFSET, SMB_CKOVRD | SMB_CMD_TRIGGER | (pageID << 8) | (address & 0xFFu) | SMB_SBE_EN);
+            Ring0.WritePciConfig(this.smbase, reg + CMD_OFFSET, SMB_CKOVRD | SMB_CMD_TRIGGER | SMB_DTI_EEPROM_WRITE_PROTECT | (pageID << 8) | (address & 0xFFu) | SMB_SBE_EN);
 
             // Polling
             do
