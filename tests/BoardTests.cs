@@ -8,6 +8,7 @@ using System.Threading;
 using MODAPI;
 using MODAPI.Firmware;
 using MODAPI.Leds;
+using MODAPI.SmBus;
 using MODAPI.SPD;
 using Xunit;
 
@@ -46,6 +47,11 @@ namespace MODAPI.Tests
                 values[i] = module.GetSPDByte(129);
             }
             return values;
+        }
+
+        private static ISmBus Bus(Module module)
+        {
+            return (ISmBus)typeof(Module).GetField("smBus", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(module);
         }
 
         private static void SetRegister(Module module, ushort register, byte value)
@@ -97,6 +103,33 @@ namespace MODAPI.Tests
             Assert.Equal(Spd.GetLotNumber(dump), spd.LotNumber);
             Assert.True(spd.SupportsXmp);
             Assert.True(spd.HasTemperatureSensor);
+        }
+
+        [Theory]
+        [InlineData("X370X399")]
+        [InlineData("Z390")]
+        [InlineData("X99")]
+        [InlineData("X299")]
+        public void ThreadsReadingBothPagesGetTheirOwnBytes(string model)
+        {
+            Module module = Sticks(model, "0:ddr4-spd.txt")[0];
+            ISmBus bus = Bus(module);
+            int wrong = 0;
+
+            // Byte 2 (page 0) holds 0x0C, byte 329 (page 1) 'R'.
+            List<Thread> threads = new ushort[] { 2, 329, 2, 329 }.Select(address => new Thread(() =>
+            {
+                for (int i = 0; i < 20000; i++)
+                {
+                    if (bus.ReadModuleByte(0, ModuleFunction.EPROM, address) != (address == 2 ? 0x0C : 'R'))
+                    {
+                        Interlocked.Increment(ref wrong);
+                    }
+                }
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            Assert.Equal(0, wrong);
         }
 
         [Fact]

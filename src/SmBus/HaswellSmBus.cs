@@ -3,7 +3,7 @@ using System.Threading;
 namespace MODAPI.SmBus {
     /// <summary>
     /// Drives two memory management buses through PCI configuration registers; slots 0-7 use the
-    /// first bus, slots 8 and up the second.
+    /// first bus, slots 8 and up the second. Each access takes a lock on this instance.
     /// </summary>
     internal class HaswellSmBus : ISmBus {
 
@@ -53,11 +53,15 @@ namespace MODAPI.SmBus {
         ~HaswellSmBus() { }
 
         public byte ReadModuleByte(ushort slot, ModuleFunction moduleFunction, ushort address) {
-            return (byte)(ReadSmBus(slot, moduleFunction, address, AccessType.Byte) & 0xFF);
+            lock (this) {
+                return (byte)(ReadSmBus(slot, moduleFunction, address, AccessType.Byte) & 0xFF);
+            }
         }
 
         public ushort ReadModuleWord(ushort slot, ModuleFunction moduleFunction, ushort address) {
-            return (ushort)(ReadSmBus(slot, moduleFunction, address, AccessType.Word));
+            lock (this) {
+                return (ushort)(ReadSmBus(slot, moduleFunction, address, AccessType.Word));
+            }
         }
 
         /// <summary>
@@ -206,11 +210,15 @@ namespace MODAPI.SmBus {
         }
 
         public void WriteModuleByte(ushort slot, ModuleFunction moduleFunction, ushort address, byte data) {
-            WriteSmBus(slot, moduleFunction, address, data, AccessType.Byte);
+            lock (this) {
+                WriteSmBus(slot, moduleFunction, address, data, AccessType.Byte);
+            }
         }
 
         public void WriteModuleWord(ushort slot, ModuleFunction moduleFunction, ushort address, ushort data) {
-            WriteSmBus(slot, moduleFunction, address, data, AccessType.Word);
+            lock (this) {
+                WriteSmBus(slot, moduleFunction, address, data, AccessType.Word);
+            }
         }
 
         /// <summary>    

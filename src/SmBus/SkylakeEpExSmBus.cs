@@ -5,8 +5,8 @@ namespace MODAPI.SmBus
 {
     /// <summary>
     /// Drives the SMBus controllers held in the PCI configuration space of one bus/device/function.
-    /// Slots 0-7 use the BUS0 register set and slots 8 and up use BUS1. Unlike the other
-    /// controllers, it takes no lock.
+    /// Slots 0-7 use the BUS0 register set and slots 8 and up use BUS1. Like the other
+    /// controllers, it takes a lock on this instance for each access.
     /// </summary>
     public class SkylakeEpExSmBus : ISmBus
     {
@@ -91,12 +91,18 @@ namespace MODAPI.SmBus
 
         public byte ReadModuleByte(ushort slot, ModuleFunction moduleFunction, ushort address)
         {
-            return (byte)(this.ReadSmBus(slot, moduleFunction, address, AccessType.Byte) & 0xFF);
+            lock (this)
+            {
+                return (byte)(this.ReadSmBus(slot, moduleFunction, address, AccessType.Byte) & 0xFF);
+            }
         }
 
         public ushort ReadModuleWord(ushort slot, ModuleFunction moduleFunction, ushort address)
         {
-            return this.ReadSmBus(slot, moduleFunction, address, AccessType.Word);
+            lock (this)
+            {
+                return this.ReadSmBus(slot, moduleFunction, address, AccessType.Word);
+            }
         }
 
         /// <summary>
@@ -319,12 +325,18 @@ namespace MODAPI.SmBus
 
         public void WriteModuleByte(ushort slot, ModuleFunction moduleFunction, ushort address, byte data)
         {
-            this.WriteSmBus(slot, moduleFunction, address, data, AccessType.Byte);
+            lock (this)
+            {
+                this.WriteSmBus(slot, moduleFunction, address, data, AccessType.Byte);
+            }
         }
 
         public void WriteModuleWord(ushort slot, ModuleFunction moduleFunction, ushort address, ushort data)
         {
-            this.WriteSmBus(slot, moduleFunction, address, data, AccessType.Word);
+            lock (this)
+            {
+                this.WriteSmBus(slot, moduleFunction, address, data, AccessType.Word);
+            }
         }
 
         private void WriteSmBus(ushort slot, ModuleFunction moduleFunction, ushort address, ushort data, AccessType accessType)

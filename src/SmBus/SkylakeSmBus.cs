@@ -107,8 +107,8 @@ namespace MODAPI.SmBus
 
         /// <summary>
         /// Sends a transfer to the given bus address with command 0, used here as the page select.
-        /// It takes the same lock the callers take afterwards, and since C# locks are reentrant,
-        /// nesting is allowed.
+        /// It takes the same lock that its callers hold, and since C# locks are reentrant, nesting
+        /// is allowed.
         /// </summary>
         private void WriteModuleByte(byte address)
         {
@@ -190,33 +190,33 @@ namespace MODAPI.SmBus
             // gives 0xA3.
             byte SMAddress = (byte)((slot << 1) + ((int)moduleFunction | DATA_READ));
 
-            // EEPROM e dispositivi che lo usano per funzionare correttamente necessitano di aver paginazione abilitata
-            if (moduleFunction == ModuleFunction.EPROM)
-            {
-                if (address < 256)
-                {
-                    if (lastPage != 0)
-                    {
-                        this.WriteModuleByte(108);
-                        lastPage = 0;
-                    }
-                }
-                else if (address > 255)
-                {
-                    if (lastPage != 1)
-                    {
-                        {
-                            this.WriteModuleByte(110);
-                            lastPage = 1;
-                        }
-                    }
-                    // A page-1 address is rebased to 8 bits. Example: 256 becomes 0.
-                    address -= 256;
-                }
-            }
-
             lock (this)
             {
+                // EEPROM e dispositivi che lo usano per funzionare correttamente necessitano di aver paginazione abilitata
+                if (moduleFunction == ModuleFunction.EPROM)
+                {
+                    if (address < 256)
+                    {
+                        if (lastPage != 0)
+                        {
+                            this.WriteModuleByte(108);
+                            lastPage = 0;
+                        }
+                    }
+                    else if (address > 255)
+                    {
+                        if (lastPage != 1)
+                        {
+                            {
+                                this.WriteModuleByte(110);
+                                lastPage = 1;
+                            }
+                        }
+                        // A page-1 address is rebased to 8 bits. Example: 256 becomes 0.
+                        address -= 256;
+                    }
+                }
+
                 // Wait until the host is no longer busy
                 for (; i < MAX_TIME_WAITING_FOR_STATUS; i += DELAY_WAITING_FOR_STATUS)
                 {
@@ -281,32 +281,32 @@ namespace MODAPI.SmBus
 
             byte SMAddress = (byte)((slot << 1) + ((int)moduleFunction | DATA_READ));
 
-            // EEPROM e dispositivi che lo usano per funzionare correttamente necessitano di aver paginazione abilitata
-            if (moduleFunction == ModuleFunction.EPROM)
-            {
-                if (address < 256)
-                {
-                    if (lastPage != 0)
-                    {
-                        this.WriteModuleByte(108);
-                        lastPage = 0;
-                    }
-                }
-                else if (address > 255)
-                {
-                    if (lastPage != 1)
-                    {
-                        {
-                            this.WriteModuleByte(110);
-                            lastPage = 1;
-                        }
-                    }
-                    address -= 256;
-                }
-            }
-
             lock (this)
             {
+                // EEPROM e dispositivi che lo usano per funzionare correttamente necessitano di aver paginazione abilitata
+                if (moduleFunction == ModuleFunction.EPROM)
+                {
+                    if (address < 256)
+                    {
+                        if (lastPage != 0)
+                        {
+                            this.WriteModuleByte(108);
+                            lastPage = 0;
+                        }
+                    }
+                    else if (address > 255)
+                    {
+                        if (lastPage != 1)
+                        {
+                            {
+                                this.WriteModuleByte(110);
+                                lastPage = 1;
+                            }
+                        }
+                        address -= 256;
+                    }
+                }
+
                 // Wait until the host is no longer busy
                 for (; i < MAX_TIME_WAITING_FOR_STATUS; i += DELAY_WAITING_FOR_STATUS)
                 {
