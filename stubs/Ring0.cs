@@ -276,7 +276,8 @@ namespace MODAPI
 
     /// <summary>
     /// The devices on one SMBus, by 7-bit address: SPD EEPROMs of 512 bytes in two pages, chosen for
-    /// all of them by a transfer to 0x36 (page 0) or 0x37 (page 1), and lighting controllers.
+    /// all of them by a transfer to 0x36 (page 0) or 0x37 (page 1), that take byte writes and byte
+    /// or word reads, and lighting controllers.
     /// </summary>
     internal class StandInSmBus
     {
@@ -322,9 +323,16 @@ namespace MODAPI
                 this.page = address - 0x36;
                 return true;
             }
-            if (read && !word && this.eeproms.TryGetValue(address, out registers))
+            if (this.eeproms.TryGetValue(address, out registers) && (read || !word))
             {
-                data = registers[this.page * 256 + command];
+                if (read)
+                {
+                    data = (ushort)(registers[this.page * 256 + command] | (word ? registers[this.page * 256 + (byte)(command + 1)] << 8 : 0));
+                }
+                else
+                {
+                    registers[this.page * 256 + command] = (byte)data;
+                }
                 return true;
             }
             if (!this.lightingControllers.TryGetValue(address, out registers))

@@ -110,6 +110,23 @@ namespace MODAPI.Tests
         [InlineData("Z390")]
         [InlineData("X99")]
         [InlineData("X299")]
+        public void EepromWritesAndWordReadsReachTheirPage(string model)
+        {
+            Module module = Sticks(model, "0:ddr4-spd.txt")[0];
+            ISmBus bus = Bus(module);
+
+            // Reading the SPD left page 1 selected.
+            bus.WriteModuleByte(0, ModuleFunction.EPROM, 5, 0xAB);
+            bus.WriteModuleByte(0, ModuleFunction.EPROM, 300, 0xCD);
+            Assert.Equal(new[] { 0xAB, 0xCD, 0x020C, 0x4752 }, new int[] { bus.ReadModuleByte(0, ModuleFunction.EPROM, 5),
+                bus.ReadModuleByte(0, ModuleFunction.EPROM, 300), bus.ReadModuleWord(0, ModuleFunction.EPROM, 2), bus.ReadModuleWord(0, ModuleFunction.EPROM, 329) });
+        }
+
+        [Theory]
+        [InlineData("X370X399")]
+        [InlineData("Z390")]
+        [InlineData("X99")]
+        [InlineData("X299")]
         public void ThreadsReadingBothPagesGetTheirOwnBytes(string model)
         {
             Module module = Sticks(model, "0:ddr4-spd.txt")[0];

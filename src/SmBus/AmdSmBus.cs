@@ -188,6 +188,33 @@ namespace MODAPI.SmBus
                     Thread.Sleep(DELAY_WAITING_FOR_STATUS);
                 }
 
+                if (moduleFunction == ModuleFunction.EPROM)
+                {
+                    if (address < 256)
+                    {
+                        if (lastPage != 0)
+                        {
+                            SetPage(108);
+                            lastPage = 0;
+                        }
+                    }
+                    else
+                    {
+                        if (lastPage != 1)
+                        {
+                            SetPage(110);
+                            lastPage = 1;
+                        }
+                        address -= 256;
+                    }
+                }
+
+                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & STATUS_HOST_BUSY) == 1)
+                {
+                    Thread.Sleep(0);
+                    i++;
+                }
+
                 Ring0.WriteIoPort(statusRegister, STATUS_HOST_BUSY | STATUS_INTERRUPT | STATUS_DEVICE_ERROR | STATUS_BUS_COLLISION | STATUS_FAILED);
                 Ring0.WriteIoPort(data0Register, 0xFF);
                 Ring0.WriteIoPort(commandRegister, (byte)address);
@@ -218,8 +245,8 @@ namespace MODAPI.SmBus
         }
 
         /// <summary>
-        /// Shared by byte and word writes. It uses the same address layout as the reads but with
-        /// the read bit clear, and does no EEPROM paging.
+        /// Shared by byte and word writes. It uses the same address layout and EEPROM paging as the
+        /// reads but with the read bit clear.
         /// </summary>
         private void WriteSMBus(ushort slot, ModuleFunction moduleFunction, ushort address, ushort data, AccessType accessType)
         {
@@ -247,6 +274,33 @@ namespace MODAPI.SmBus
                 for (; i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & STATUS_HOST_BUSY) == 1; i++)
                 {
                     Thread.Sleep(0);
+                }
+
+                if (moduleFunction == ModuleFunction.EPROM)
+                {
+                    if (address < 256)
+                    {
+                        if (lastPage != 0)
+                        {
+                            SetPage(108);
+                            lastPage = 0;
+                        }
+                    }
+                    else
+                    {
+                        if (lastPage != 1)
+                        {
+                            SetPage(110);
+                            lastPage = 1;
+                        }
+                        address -= 256;
+                    }
+                }
+
+                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & STATUS_HOST_BUSY) == 1)
+                {
+                    Thread.Sleep(0);
+                    i++;
                 }
 
                 Ring0.WriteIoPort(statusRegister, STATUS_HOST_BUSY | STATUS_INTERRUPT | STATUS_DEVICE_ERROR | STATUS_BUS_COLLISION | STATUS_FAILED);

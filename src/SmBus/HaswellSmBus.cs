@@ -271,6 +271,21 @@ namespace MODAPI.SmBus {
                 counter++;
             }
 
+            if (moduleFunction == ModuleFunction.EPROM) {
+                Ring0.WritePciConfig(smbase, addr + SMB_CONTROL_OFFSET, 0x68000100 /*CP_ENABLE(RESET), CLOCK_OVERRIDE, DTI = EPROM_WRITE_PROTECT*/);
+                if (address < 256) {
+                    Ring0.WritePciConfig(smbase, addr + SMB_CMD_OFFSET, 0x8EB50000);
+                } else {
+                    Ring0.WritePciConfig(smbase, addr + SMB_CMD_OFFSET, 0x8FB50000);
+                    address = (ushort)(address - 256);
+                }
+                do {
+                    Thread.Sleep(0);
+                    counter++;
+                    Ring0.ReadPciConfig(smbase, addr + SMB_STATUS_OFFSET, out status);
+                } while ((status & SMB_STATUS_BUSY) != 0 && counter < MAX_TIME_WAITING_FOR_STATUS);
+            }
+
             /* Data is reversed for words, swap it here */
             if (accessType == AccessType.Word) {
                 // The two bytes are exchanged, e.g. 0x1234 is sent as 0x3412.

@@ -348,6 +348,11 @@ namespace MODAPI.SmBus
 
             uint commandReg = 0;
 
+            if (moduleFunction == ModuleFunction.EPROM)
+            {
+                this.SetPage(slot, address);
+            }
+
             if (slot >= 8)
             {
                 slot -= 8;

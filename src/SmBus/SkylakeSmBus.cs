@@ -81,8 +81,8 @@ namespace MODAPI.SmBus
         }
 
         /// <summary>
-        /// SetPage0 and SetPage1 are not called in this file; the read paths page through
-        /// WriteModuleByte(byte) instead.
+        /// SetPage0 and SetPage1 are not called in this file; the EEPROM reads and writes page
+        /// through WriteModuleByte(byte) instead.
         /// </summary>
         private void SetPage0()
         {
@@ -408,6 +408,27 @@ namespace MODAPI.SmBus
                 // The read bit is clear here, so the same slot and function address the device for
                 // writing.
                 byte SMAddress = (byte)((slot << 1) + ((int)moduleFunction | DATA_WRITE));
+
+                if (moduleFunction == ModuleFunction.EPROM)
+                {
+                    if (address < 256)
+                    {
+                        if (lastPage != 0)
+                        {
+                            this.WriteModuleByte(108);
+                            lastPage = 0;
+                        }
+                    }
+                    else
+                    {
+                        if (lastPage != 1)
+                        {
+                            this.WriteModuleByte(110);
+                            lastPage = 1;
+                        }
+                        address -= 256;
+                    }
+                }
 
                 // Wait until the host is no longer busy
                 for (; i < MAX_TIME_WAITING_FOR_STATUS; i += DELAY_WAITING_FOR_STATUS)
