@@ -171,7 +171,7 @@ namespace MODAPI.SmBus {
 
 
             /* Check for errors and return, resetting first if necessary */
-            if (counter >= MAX_TIME_WAITING_FOR_STATUS) {
+            if ((data & (SMB_STATUS_READ_DATA_VALID | SMB_STATUS_BUSY)) != SMB_STATUS_READ_DATA_VALID) {
                 // A timed-out read returns 0xFF, or 0x00FF for a word, which callers cannot tell
                 // from a real value.
                 ResetBusError(addr);

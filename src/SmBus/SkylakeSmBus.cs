@@ -250,13 +250,19 @@ namespace MODAPI.SmBus
                 Ring0.WriteIoPort(smaddressRegister, SMAddress);
                 Ring0.WriteIoPort(controlRegister, (byte)HOSTC_START_BYTE);
 
+                i = 0;
                 do
                 {
                     i++;
                 }
                 while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & 0x02) != STATUS_INTERRUPT);
 
-                return Ring0.ReadIoPort(data0Register);
+                byte result = Ring0.ReadIoPort(data0Register);
+
+                // Releases the host semaphore, as the writes do.
+                Ring0.WriteIoPort(statusRegister, STATUS_IN_USE_STS);
+
+                return result;
             }
         }
 
@@ -340,6 +346,7 @@ namespace MODAPI.SmBus
                 Ring0.WriteIoPort(smaddressRegister, SMAddress);
                 Ring0.WriteIoPort(controlRegister, (byte)HOSTC_START_WORD);
 
+                i = 0;
                 do
                 {
                     i++;
@@ -348,9 +355,9 @@ namespace MODAPI.SmBus
 
                 ushort result = Ring0.ReadIoPortWord(data0Register);
 
-                // Clears the interrupt bit after a word read; the byte read leaves it set until
-                // the next transfer clears all status.
-                Ring0.WriteIoPort(statusRegister, STATUS_INTERRUPT);
+                // Clears the interrupt bit after a word read and releases the host semaphore; the
+                // byte read leaves the interrupt bit set until the next transfer clears all status.
+                Ring0.WriteIoPort(statusRegister, STATUS_INTERRUPT | STATUS_IN_USE_STS);
 
                 return result;
             }
