@@ -141,7 +141,7 @@ namespace MODAPI.SmBus
                     Thread.Sleep(0);
                     i++;
                 }
-                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & 0x02) != STATUS_INTERRUPT);
+                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & STATUS_INTERRUPT) != STATUS_INTERRUPT);
 
                 return Ring0.ReadIoPort(data0Register);
             }

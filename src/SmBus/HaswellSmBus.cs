@@ -60,7 +60,7 @@ namespace MODAPI.SmBus {
 
         public ushort ReadModuleWord(ushort slot, ModuleFunction moduleFunction, ushort address) {
             lock (this) {
-                return (ushort)(ReadSmBus(slot, moduleFunction, address, AccessType.Word));
+                return ReadSmBus(slot, moduleFunction, address, AccessType.Word);
             }
         }
 
@@ -313,7 +313,7 @@ namespace MODAPI.SmBus {
         /// </summary>
         private enum AccessType : uint {
             Byte = 0x00000000,
-            Word = 0x20000000,
+            Word = SMB_CMD_WORD_ACCESS,
         }
     }
 }

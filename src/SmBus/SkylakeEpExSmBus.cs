@@ -414,7 +414,7 @@ namespace MODAPI.SmBus
             // The data goes into the upper half of the data dword at offset +2, and it must be in
             // place before the trigger write that follows.
             Ring0.WritePciConfig(this.smbase, reg + DATA_OFFSET + 2, data);
-            Ring0.WritePciConfig(this.smbase, reg + CMD_OFFSET, SMB_CKOVRD | SMB_SBE_EN | SMB_CMD_TRIGGER | (uint)accessType | (uint)SMB_WRT | (address & 0xFFu) | sma);
+            Ring0.WritePciConfig(this.smbase, reg + CMD_OFFSET, SMB_CKOVRD | SMB_SBE_EN | SMB_CMD_TRIGGER | (uint)accessType | SMB_WRT | (address & 0xFFu) | sma);
 
             // This poll uses Sleep(0) but still adds the 5-unit delay to count, so the budget is
             // about 200 status reads.

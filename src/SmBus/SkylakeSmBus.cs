@@ -15,8 +15,8 @@ namespace MODAPI.SmBus
             /// The enum values are the start-byte and start-word control codes, so casting
             /// accessType to a byte gives the exact value written to the control register.
             /// </summary>
-            Byte = 0x48,
-            Word = 0x4C,
+            Byte = HOSTC_START_BYTE,
+            Word = HOSTC_START_WORD,
         }
 
         private const int DELAY_WAITING_FOR_STATUS = 10;
@@ -152,7 +152,7 @@ namespace MODAPI.SmBus
                 Ring0.WriteIoPort(commandRegister, 0x00);
 
                 Ring0.WriteIoPort(smaddressRegister, address);
-                Ring0.WriteIoPort(controlRegister, (byte)HOSTC_START_BYTE);
+                Ring0.WriteIoPort(controlRegister, HOSTC_START_BYTE);
 
                 do
                 {
@@ -160,7 +160,7 @@ namespace MODAPI.SmBus
                     // wait took most of the budget, very few polls remain.
                     i++;
                 }
-                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & 0x02) != STATUS_INTERRUPT);
+                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & STATUS_INTERRUPT) != STATUS_INTERRUPT);
 
                 // Writing this bit clears it, which releases the host semaphore for the next user.
                 Ring0.WriteIoPort(statusRegister, STATUS_IN_USE_STS);
@@ -248,14 +248,14 @@ namespace MODAPI.SmBus
                 Ring0.WriteIoPort(commandRegister, (byte)address);
 
                 Ring0.WriteIoPort(smaddressRegister, SMAddress);
-                Ring0.WriteIoPort(controlRegister, (byte)HOSTC_START_BYTE);
+                Ring0.WriteIoPort(controlRegister, HOSTC_START_BYTE);
 
                 i = 0;
                 do
                 {
                     i++;
                 }
-                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & 0x02) != STATUS_INTERRUPT);
+                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & STATUS_INTERRUPT) != STATUS_INTERRUPT);
 
                 byte result = Ring0.ReadIoPort(data0Register);
 
@@ -344,14 +344,14 @@ namespace MODAPI.SmBus
                 Ring0.WriteIoPort(commandRegister, (byte)address);
 
                 Ring0.WriteIoPort(smaddressRegister, SMAddress);
-                Ring0.WriteIoPort(controlRegister, (byte)HOSTC_START_WORD);
+                Ring0.WriteIoPort(controlRegister, HOSTC_START_WORD);
 
                 i = 0;
                 do
                 {
                     i++;
                 }
-                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & 0x02) != STATUS_INTERRUPT);
+                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & STATUS_INTERRUPT) != STATUS_INTERRUPT);
 
                 ushort result = Ring0.ReadIoPortWord(data0Register);
 
@@ -483,7 +483,7 @@ namespace MODAPI.SmBus
                     i++;
                     Thread.Sleep(0);
                 }
-                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & (ushort)0x02) != STATUS_INTERRUPT);
+                while (i < MAX_TIME_WAITING_FOR_STATUS && (Ring0.ReadIoPort(statusRegister) & STATUS_INTERRUPT) != STATUS_INTERRUPT);
                 
 
                 Ring0.WriteIoPort(statusRegister, STATUS_IN_USE_STS);
