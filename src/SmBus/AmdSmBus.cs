@@ -105,10 +105,8 @@ namespace MODAPI.SmBus
                     {
                         if (lastPage != 1)
                         {
-                            {
-                                SetPage(110);
-                                lastPage = 1;
-                            }
+                            SetPage(110);
+                            lastPage = 1;
                         }
                         // The controller takes an 8-bit offset, so a page-1 address is rebased.
                         // Example: 300 becomes 44 on page 1.

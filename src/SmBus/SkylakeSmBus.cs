@@ -207,10 +207,8 @@ namespace MODAPI.SmBus
                     {
                         if (lastPage != 1)
                         {
-                            {
-                                this.WriteModuleByte(110);
-                                lastPage = 1;
-                            }
+                            this.WriteModuleByte(110);
+                            lastPage = 1;
                         }
                         // A page-1 address is rebased to 8 bits. Example: 256 becomes 0.
                         address -= 256;
@@ -304,10 +302,8 @@ namespace MODAPI.SmBus
                     {
                         if (lastPage != 1)
                         {
-                            {
-                                this.WriteModuleByte(110);
-                                lastPage = 1;
-                            }
+                            this.WriteModuleByte(110);
+                            lastPage = 1;
                         }
                         address -= 256;
                     }
