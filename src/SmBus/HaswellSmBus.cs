@@ -50,8 +50,6 @@ namespace MODAPI.SmBus {
             this.smbase = smbase;
         }
 
-        ~HaswellSmBus() { }
-
         public byte ReadModuleByte(ushort slot, ModuleFunction moduleFunction, ushort address) {
             lock (this) {
                 return (byte)(ReadSmBus(slot, moduleFunction, address, AccessType.Byte) & 0xFF);
