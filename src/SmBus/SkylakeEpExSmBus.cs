@@ -118,7 +118,7 @@ namespace MODAPI.SmBus
             uint data = 0;
             uint commandReg = 0;
 
-            bool doubleREADY;
+            bool retry;
 
             if (moduleFunction == ModuleFunction.EPROM)
             {
@@ -202,7 +202,7 @@ namespace MODAPI.SmBus
 
             do
             {
-                doubleREADY = false;
+                retry = false;
 
                 // Setting SMB_CMD_TRIGGER in the same write as the fields starts the transfer.
                 // Only the low 8 bits of the address are sent.
@@ -219,16 +219,16 @@ namespace MODAPI.SmBus
                     // still within the same count budget.
                     if ((status & SMB_SBE) == SMB_SBE)
                     {
-                        doubleREADY = true;
+                        retry = true;
                     }
                     else
                     {
-                        doubleREADY = false;
+                        retry = false;
                     }
                 }
                 while ((status & (SMB_RDO | SMB_BUSY)) != SMB_RDO && count < MAX_TIME_WAITING_FOR_STATUS);
             }
-            while (doubleREADY && count < MAX_TIME_WAITING_FOR_STATUS);
+            while (retry && count < MAX_TIME_WAITING_FOR_STATUS);
 
             if (count >= MAX_TIME_WAITING_FOR_STATUS)
             {

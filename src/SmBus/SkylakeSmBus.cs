@@ -82,7 +82,7 @@ namespace MODAPI.SmBus
 
         /// <summary>
         /// SetPage0 and SetPage1 are not called in this file; the EEPROM reads and writes page
-        /// through WriteModuleByte(byte) instead.
+        /// through SetPage(byte) instead.
         /// </summary>
         private void SetPage0()
         {
@@ -110,7 +110,7 @@ namespace MODAPI.SmBus
         /// It takes the same lock that its callers hold, and since C# locks are reentrant, nesting
         /// is allowed.
         /// </summary>
-        private void WriteModuleByte(byte address)
+        private void SetPage(byte address)
         {
             lock (this)
             {
@@ -199,7 +199,7 @@ namespace MODAPI.SmBus
                     {
                         if (lastPage != 0)
                         {
-                            this.WriteModuleByte(108);
+                            this.SetPage(108);
                             lastPage = 0;
                         }
                     }
@@ -207,7 +207,7 @@ namespace MODAPI.SmBus
                     {
                         if (lastPage != 1)
                         {
-                            this.WriteModuleByte(110);
+                            this.SetPage(110);
                             lastPage = 1;
                         }
                         // A page-1 address is rebased to 8 bits. Example: 256 becomes 0.
@@ -294,7 +294,7 @@ namespace MODAPI.SmBus
                     {
                         if (lastPage != 0)
                         {
-                            this.WriteModuleByte(108);
+                            this.SetPage(108);
                             lastPage = 0;
                         }
                     }
@@ -302,7 +302,7 @@ namespace MODAPI.SmBus
                     {
                         if (lastPage != 1)
                         {
-                            this.WriteModuleByte(110);
+                            this.SetPage(110);
                             lastPage = 1;
                         }
                         address -= 256;
@@ -418,7 +418,7 @@ namespace MODAPI.SmBus
                     {
                         if (lastPage != 0)
                         {
-                            this.WriteModuleByte(108);
+                            this.SetPage(108);
                             lastPage = 0;
                         }
                     }
@@ -426,7 +426,7 @@ namespace MODAPI.SmBus
                     {
                         if (lastPage != 1)
                         {
-                            this.WriteModuleByte(110);
+                            this.SetPage(110);
                             lastPage = 1;
                         }
                         address -= 256;
