@@ -205,7 +205,7 @@ namespace MODAPI.Leds
                 foreach (Module m in modules)
                 {
                     m.WriteSPDWord(0, 0x820F);
-                    m.WriteSPDByte(1, 0x08);
+                    m.WriteSPDByte(1, PATTERN_STOP);
                 }
                 Thread.Sleep(COMMAND_COMPLETE_DELAY);
             }
@@ -913,7 +913,7 @@ namespace MODAPI.Leds
                     // Zone blocks are 32 registers apart; with zone fixed at 1 the offset is 0x840E. G
                     // and B follow at +0x10 and +0x20.
                     ushort offset = (ushort)(0x840E + (zone - 0x01) * 32);
-                    this.module.WriteSPDWord(0, (ushort)offset);
+                    this.module.WriteSPDWord(0, offset);
                     Thread.SpinWait(delay);
                     R = this.module.GetSPDByte(129);
 
@@ -955,7 +955,7 @@ namespace MODAPI.Leds
                 {
                     ushort zone = 0x01;
                     ushort offset = (ushort)(0x841D + (zone - 0x01) * 32);
-                    this.module.WriteSPDWord(0, (ushort)offset);
+                    this.module.WriteSPDWord(0, offset);
                     Thread.SpinWait(delay);
                     targetPattern = this.module.GetSPDByte(129);
                     Thread.SpinWait(delay);
@@ -981,9 +981,9 @@ namespace MODAPI.Leds
             SetBrightness(this.modules, zone, brightness, changeImmediately);
         }
 
-        public void SetSpeed(byte zone, byte brightness, bool changeImmediately)
+        public void SetSpeed(byte zone, byte speed, bool changeImmediately)
         {
-            SetSpeed(this.modules, zone, brightness, changeImmediately);
+            SetSpeed(this.modules, zone, speed, changeImmediately);
         }
 
         public void SetTiming(byte zone, int onTime, int offTime)

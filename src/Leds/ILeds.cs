@@ -36,10 +36,7 @@ namespace MODAPI.Leds
 		void SetColor(byte zoneMask, Color color);
 		void SetColor(byte zoneMask, byte R, byte G, byte B);
 		void SetBrightness(byte zone, byte brightness, bool changeImmediately);
-		/// <summary>
-		/// The second parameter is a speed value despite its name.
-		/// </summary>
-		void SetSpeed(byte zone, byte brightness, bool changeImmediately);
+		void SetSpeed(byte zone, byte speed, bool changeImmediately);
 		void SetTiming(byte zone, int onTime, int offTime);
 		void SetStandardPattern(byte patternMode, byte? R, byte? G, byte? B, byte speed);
 		/// <summary>
