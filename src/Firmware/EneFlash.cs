@@ -36,10 +36,10 @@ namespace MODAPI.Firmware
 		/// </summary>
 		public static void UpdateFirmware()
 		{
-			var rom = Motherboard.Instance.Modules[0];
+			var module = Motherboard.Instance.Modules[0];
 
-			rom.WriteSPDWord(0, 0xF010);
-			rom.WriteSPDByte(1, 0x01 | 0x04);
+			module.WriteSPDWord(0, REG_E51CFG);
+			module.WriteSPDByte(1, 0x01 | 0x04);
 		}
     }
 }
