@@ -35,7 +35,7 @@ namespace MODAPI.SPD
             for (int i = 1; i < spd.Length; i += 2)
             {
                 // Pair "1F" at positions 0 and 1 becomes byte 0x1F at index 0.
-                this.spd[i/2] = byte.Parse(spd.Substring(i-1,2), System.Globalization.NumberStyles.HexNumber);
+                this.spd[i/2] = byte.Parse(spd.Substring(i-1,2), NumberStyles.HexNumber);
             }
             Byte = new SpdProperty(this.spd);
             Profiles profiles = new Profiles(this.spd);
@@ -207,7 +207,7 @@ namespace MODAPI.SPD
             get
             {
                 // Dynamically get the byte based on module type
-                byte BusWidth;
+                byte busWidth;
                 byte byteData;
                 if (ModuleType == ModuleType.DDR4)
                 {
@@ -222,28 +222,28 @@ namespace MODAPI.SPD
                 switch (byteData & 0x07)
                 {
                     case 0:
-                        BusWidth = 8;
+                        busWidth = 8;
                         break;
                     case 1:
-                        BusWidth = 16;
+                        busWidth = 16;
                         break;
                     case 2:
-                        BusWidth = 32;
+                        busWidth = 32;
                         break;
                     case 3:
-                        BusWidth = 64;
+                        busWidth = 64;
                         break;
                     default:
-                        BusWidth = 0;
+                        busWidth = 0;
                         break;
                 }
                                 
                 // E.g. 72-bit
                 if ((byteData & 0x08) == 0x08)
                 {
-                    BusWidth += 8;
+                    busWidth += 8;
                 }
-                return BusWidth;
+                return busWidth;
             }
         }
         public long Capacity
@@ -309,18 +309,18 @@ namespace MODAPI.SPD
             get
             {
                 #region AssemblySerialNum
-                int diff;
+                int first;
                 if (ModuleType == ModuleType.DDR3)
                 {
-                    diff = 122;
+                    first = 122;
                 }
                 else // DDR4
                 {
-                    diff = 325;
+                    first = 325;
                 }
                 string retval = "";
                 // Four bytes printed as upper-case hex, eight characters in all.
-                for (int i = diff; i < (diff + 4); i++)
+                for (int i = first; i < (first + 4); i++)
                 {
                     retval += spd[i].ToString("X2");
                 }
@@ -332,24 +332,24 @@ namespace MODAPI.SPD
         {
             get
             {
-                int index = 0;
-                int length = 0;
+                int first = 0;
+                int last = 0;
                 // DDR3
                 if (ModuleType == ModuleType.DDR3)
                 {
-                    // Inclusive range; length here is the last offset, not a count.
-                    index = 128;
-                    length = 145;
+                    // Inclusive range from the first to the last offset.
+                    first = 128;
+                    last = 145;
                 }
                 // DDR4
                 else if (ModuleType == ModuleType.DDR4)
                 {
-                    index = 329;
-                    length = 348;
+                    first = 329;
+                    last = 348;
                 }
                 
-                // Get the string value of the bytes at the byteIndex
-                string val = (new ASCIIEncoding()).GetString(spd, index, length - index + 1);
+                // Get the string value of the bytes from first to last
+                string val = (new ASCIIEncoding()).GetString(spd, first, last - first + 1);
 
                 // Used for removing unwanted characters, particularly formatting cues
                 Regex rgx = new Regex("[^a-zA-Z0-9 -]");
@@ -364,32 +364,32 @@ namespace MODAPI.SPD
             {
                 #region ManufacturingID
 
-                // Dynamically set diff property according to module type
-                int diff, diff2;
+                // The first and last offsets of the ID, according to module type
+                int first, last;
                 if (ModuleType == ModuleType.DDR3)
                 {
-                    diff = 117;
-                    diff2 = 118;
+                    first = 117;
+                    last = 118;
                 }
                 else if (ModuleType == ModuleType.DDR4)
                 {
-                    diff = 320;
-                    diff2 = 321;
+                    first = 320;
+                    last = 321;
                 }
                 else
                 {
-                    diff = 64;
-                    diff2 = 71;
+                    first = 64;
+                    last = 71;
                 }
-                int tempMan = 0;
-                for (int i = diff; i <= diff2; i++)
+                int manufacturerId = 0;
+                for (int i = first; i <= last; i++)
                 {
                     // Shifts by position in the range, from one byte up: 0x85 0x9B give 0x9B8500.
-                    tempMan += spd[i] << ((i - diff + 1) * 8);
+                    manufacturerId += spd[i] << ((i - first + 1) * 8);
                 }
                 string manufacturer;
                 // Only this one combined value is named; every other value reports Unknown.
-                if (tempMan == 10192128)
+                if (manufacturerId == 10192128)
                 {
                     manufacturer = "Crucial";
                 }
@@ -414,13 +414,11 @@ namespace MODAPI.SPD
         /// </summary>
         public static string GetLotNumber(string spd)
         {
-            Spd tempSpd = new Spd(spd);
-            return (tempSpd.LotNumber);
+            return new Spd(spd).LotNumber;
         }
         public static string GetSerialNumber(string spd)
         {
-            Spd tempSpd = new Spd(spd);
-            return (tempSpd.SerialNumber);
+            return new Spd(spd).SerialNumber;
         }
 
         #region Calculations
@@ -511,7 +509,7 @@ namespace MODAPI.SPD
                 {
                     return true;
                 }
-                return (spd[0xB0] == 0x0C && spd[0xB1] == 0x4A) ? true : false;
+                return spd[0xB0] == 0x0C && spd[0xB1] == 0x4A;
             }
         }
         #endregion // Calculations
