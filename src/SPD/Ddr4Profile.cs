@@ -102,7 +102,7 @@ namespace MODAPI.SPD
         /// Splits a time into coarse and fine parts, rounding coarse up so fine holds the leftover
         /// fraction of a medium unit.
         /// </summary>
-        private double RelatetXXToTimebase(int txx)
+        private double RelateTxxToTimebase(int txx)
         {
             double mtbUnits = txx / MTB;
             double fraction = mtbUnits % 1d;
@@ -128,28 +128,28 @@ namespace MODAPI.SPD
                 List<int> indexes = new List<int>();
 
                 // Calculate CAS Latencies supported
-                byte byte20 = spd[casLatencySupported1];
-                byte byte21 = spd[casLatencySupported2];
-                byte byte22 = spd[casLatencySupported3];
+                byte firstByte = spd[casLatencySupported1];
+                byte secondByte = spd[casLatencySupported2];
+                byte thirdByte = spd[casLatencySupported3];
                 // The first byte's bits map to CL 7 to 14, the second's to CL 15 to 22, and bits 0
                 // and 1 of the third to CL 23 and 24.
                 for (int i = 0; i < 8; i++)
                 {
-                    if (((byte20 >> i) & 1) == 1)
+                    if (((firstByte >> i) & 1) == 1)
                     {
                         indexes.Add(7 + i);
                     }
                 }
                 for (int i = 0; i < 8; i++)
                 {
-                    if (((byte21 >> i) & 1) == 1)
+                    if (((secondByte >> i) & 1) == 1)
                     {
                         indexes.Add(15 + i);
                     }
                 }
                 for (int i = 0; i < 2; i++)
                 {
-                    if (((byte22 >> i) & 1) == 1)
+                    if (((thirdByte >> i) & 1) == 1)
                     {
                         indexes.Add(23 + i);
                     }
@@ -258,26 +258,26 @@ namespace MODAPI.SPD
                 double minimumRpd = CalculateTxx(spd[minimumRowPrechargeDelay], spd[minimumRowPrechargeDelayFine]);
                 List<int> freqIndices = new List<int>();
 
-                byte byte20 = spd[casLatencySupported1];
-                byte byte21 = spd[casLatencySupported2];
-                byte byte22 = spd[casLatencySupported3];
+                byte firstByte = spd[casLatencySupported1];
+                byte secondByte = spd[casLatencySupported2];
+                byte thirdByte = spd[casLatencySupported3];
                 for (int i = 0; i < 8; i++)
                 {
-                    if (((byte20 >> i) & 1) == 1)
+                    if (((firstByte >> i) & 1) == 1)
                     {
                         freqIndices.Add(7 + i);
                     }
                 }
                 for (int i = 0; i < 8; i++)
                 {
-                    if (((byte21 >> i) & 1) == 1)
+                    if (((secondByte >> i) & 1) == 1)
                     {
                         freqIndices.Add(15 + i);
                     }
                 }
                 for (int i = 0; i < 2; i++)
                 {
-                    if (((byte22 >> i) & 1) == 1)
+                    if (((thirdByte >> i) & 1) == 1)
                     {
                         freqIndices.Add(23 + i);
                     }
